@@ -34,11 +34,12 @@ namespace BelleLio.Common
         private static void Write(string text)
         {
             string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log");
+            DateTime now = DateTime.Now;
             lock (locker)
             {
                 Directory.CreateDirectory(dir);
-                File.AppendAllText(Path.Combine(dir, DateTime.Now.ToString("yyyyMMdd") + ".log"),
-                    DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + text + "\r\n");
+                File.AppendAllText(Path.Combine(dir, now.ToString("yyyyMMdd") + ".log"),
+                    now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + text + "\r\n");
             }
         }
     }
