@@ -52,6 +52,9 @@ namespace BelleLio.PayUI
                 // This fresh guid is the key under which the worker files its result in dicResult,
                 // so this call reads back only its own reply.
                 para.guid = Guid.NewGuid().ToString();
+                // The entry stays null until the worker files the reply, and it is removed when
+                // this call stops waiting, so a worker that finishes later drops its reply.
+                lock (dicResult) { dicResult.Add(para.guid, null); }
                 // This must be cleared before the worker starts, or the wait loop would exit at
                 // once on the flag left by an earlier call.
                 WhetherRequestOK = false;
@@ -71,12 +74,15 @@ namespace BelleLio.PayUI
                     // 延迟阻塞方法
                     Common.Delay.Start(20);
                 };
-                // The key exists only if the worker finished within the 30 seconds. If the worker
-                // finishes later, it still adds its entry, and nothing here removes it.
-                if (dicResult.Keys.Contains(para.guid))
+                // The reply is filed only if the worker finished within the 30 seconds.
+                CCBCResponse result;
+                lock (dicResult)
                 {
-                    CCBCResponse result = dicResult[para.guid];
+                    result = dicResult[para.guid];
                     dicResult.Remove(para.guid);
+                }
+                if (result != null)
+                {
                     return result;
                 }
                 else
@@ -95,14 +101,14 @@ namespace BelleLio.PayUI
         static Dictionary<string, CCBCResponse> dicResult = new Dictionary<string, CCBCResponse>();
         static bool WhetherRequestOK = false;
         /// <summary>
-        /// Runs on the BackgroundWorker thread. Every path that does not throw adds exactly one
-        /// dicResult entry for para.guid and then sets WhetherRequestOK, in that order, so the
-        /// waiting loop finds the entry once it sees the flag.
+        /// Runs on the BackgroundWorker thread. While the caller still waits, every path that does
+        /// not throw files the reply in the dicResult entry for para.guid and then sets
+        /// WhetherRequestOK, in that order, so the waiting loop finds the reply once it sees the flag.
         /// </summary>
         public static void DoMisPos(Object sender, System.ComponentModel.DoWorkEventArgs e)
         {
             var para = e.Argument as CCBCRequest;
-            response = null;
+            CCBCResponse response = null;
             try
             {
                 // The library writes the reply into this buffer. The parsed layout ends at byte
@@ -118,17 +124,27 @@ namespace BelleLio.PayUI
                 string resdata = Encoding.Default.GetString(respByte);
                 Common.LogManager.WriteLog("response：" + resdata);
                 response = GetResponseByBytes(respByte);
-                // Dictionary.Add throws on a duplicate key, which a fresh guid per call avoids.
-                dicResult.Add(para.guid, response);
-                WhetherRequestOK = true;
+                FileResult(para.guid, response);
 
             }
             catch (Exception ex)
             {
                 response = new CCBCResponse() { resp_code = "-1", resp_msg = "dll返回结果解析异常" };
                 Common.LogManager.WriteErrLog("ccbcdll：", ex);
-                dicResult.Add(para.guid, response);
-                WhetherRequestOK = true;
+                FileResult(para.guid, response);
+            }
+        }
+
+        // Files the reply and sets the flag only if the caller has not yet given up on this guid.
+        private static void FileResult(string guid, CCBCResponse result)
+        {
+            lock (dicResult)
+            {
+                if (dicResult.ContainsKey(guid))
+                {
+                    dicResult[guid] = result;
+                    WhetherRequestOK = true;
+                }
             }
         }
 

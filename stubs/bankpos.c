@@ -3,8 +3,11 @@
  * that is not on this machine. It exports mispos(request, response): it reads the 643-character
  * request that CCBCHelper.GetRequestStr writes and writes the 726-byte reply that
  * CCBCHelper.GetResponseByBytes reads, approving every well-formed pay, query or refund.
+ * Like the device waiting for the card, it first waits BANKPOS_DELAY_MS milliseconds when set.
  */
+#include <errno.h>
 #include <stdio.h>
+#include <stdlib.h>
 #include <string.h>
 #include <time.h>
 
@@ -26,7 +29,18 @@ int mispos(char *request, char *response)
     char trans[3] = "";
     char buf[32];
     time_t now = time(NULL);
-    struct tm *tm = localtime(&now);
+    struct tm *tm;
+    const char *delay = getenv("BANKPOS_DELAY_MS");
+
+    if (delay) {
+        long ms = atol(delay);
+        struct timespec wait = { ms / 1000, ms % 1000 * 1000000L };
+        /* The runtime's signals cut a sleep short; sleep on for what is left. */
+        while (nanosleep(&wait, &wait) == -1 && errno == EINTR)
+            ;
+        now = time(NULL);
+    }
+    tm = localtime(&now);
 
     if (len >= 22)
         memcpy(trans, request + 20, 2);

@@ -73,6 +73,21 @@ namespace BelleLio.Tests
             var reply = CCBCHelper.CcbcPay("20261213001", 12.34m, "PAY001", CCBCHelper.TRANS_PAY);
             Assert.Equal(new[] { "00", "000000001234", "06", "20261213001".PadLeft(30, '0') + "PAY001" },
                 new[] { reply.resp_code, reply.amount, reply.trans_type, reply.remark1 });
+
+            // A call that outlasts the 30-second wait reports a timeout, and the next call still
+            // waits for its own reply although the earlier one comes in meanwhile.
+            Environment.SetEnvironmentVariable("BANKPOS_DELAY_MS", "31000");
+            try
+            {
+                Assert.Equal("-2", CCBCHelper.CcbcPay("20261213003", 1m, "PAY003", CCBCHelper.TRANS_PAY).resp_code);
+                Environment.SetEnvironmentVariable("BANKPOS_DELAY_MS", "3000");
+                reply = CCBCHelper.CcbcPay("20261213004", 1m, "PAY004", CCBCHelper.TRANS_PAY);
+                Assert.Equal(new[] { "00", "20261213004".PadLeft(30, '0') + "PAY004" }, new[] { reply.resp_code, reply.remark1 });
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("BANKPOS_DELAY_MS", null);
+            }
         }
 
         [Theory]
