@@ -28,7 +28,7 @@ int mispos(char *request, char *response)
     size_t len = strlen(request);
     char trans[3] = "";
     char buf[32];
-    time_t now = time(NULL);
+    time_t now;
     struct tm *tm;
     const char *delay = getenv("BANKPOS_DELAY_MS");
 
@@ -38,8 +38,8 @@ int mispos(char *request, char *response)
         /* The runtime's signals cut a sleep short; sleep on for what is left. */
         while (nanosleep(&wait, &wait) == -1 && errno == EINTR)
             ;
-        now = time(NULL);
     }
+    now = time(NULL);
     tm = localtime(&now);
 
     if (len >= 22)
