@@ -15,8 +15,6 @@ namespace BelleLio.PayUI
         public static string TRANS_QUERY = "19";
         public static string TRANS_REFUND = "18";
 
-        private static CCBCResponse response = null;
-
         [DllImport("C:\\gmc\\bankpos.dll", EntryPoint = "mispos")]
         public static extern int mispos(string request, ref byte response);
 
@@ -88,8 +86,7 @@ namespace BelleLio.PayUI
                 else
                 {
                     // "-2" marks a timeout, as distinct from the "-1" set on parse failure.
-                    response = new CCBCResponse() { resp_code = "-2", resp_msg = "dll请求超时" };
-                    return response;
+                    return new CCBCResponse() { resp_code = "-2", resp_msg = "dll请求超时" };
                 }
             }
             catch (Exception ex)
