@@ -56,22 +56,22 @@ namespace BelleLio.PayUI
                 // This must be cleared before the worker starts, or the wait loop would exit at
                 // once on the flag left by an earlier call.
                 WhetherRequestOK = false;
-                var doWorkEventHandle = new System.ComponentModel.BackgroundWorker();
-                doWorkEventHandle.DoWork += DoMisPos;
-                doWorkEventHandle.RunWorkerAsync(para);
+                var worker = new System.ComponentModel.BackgroundWorker();
+                worker.DoWork += DoMisPos;
+                worker.RunWorkerAsync(para);
                 var start = DateTime.Now.Ticks;
                 while (!WhetherRequestOK)
                 {
                     var end = DateTime.Now.Ticks;
                     //转为毫秒判断 超时则退出循环
-                    var sec = new TimeSpan(end - start);
-                    if(sec.TotalMilliseconds > 30 * 1000)
+                    var elapsed = new TimeSpan(end - start);
+                    if(elapsed.TotalMilliseconds > 30 * 1000)
                     {
                         break;
                     }
                     // 延迟阻塞方法
                     Common.Delay.Start(20);
-                };
+                }
                 // The reply is filed only if the worker finished within the 30 seconds.
                 CCBCResponse result;
                 lock (dicResult)
